@@ -1,0 +1,6 @@
+namespace Solo.Connect.Transport;
+
+public interface ITransport
+{
+    Task Send(Package package, Stream packageStream);
+}
