@@ -4,3 +4,8 @@ public interface ITransport
 {
     Task Send(Package package, Stream packageStream);
 }
+
+public interface ITransport<TConnector> : ITransport
+    where TConnector : Connector
+{
+}

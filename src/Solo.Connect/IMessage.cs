@@ -1,0 +1,5 @@
+namespace Solo.Connect;
+
+public interface IMessage
+{
+}

@@ -1,0 +1,5 @@
+namespace Solo.Connect.Serialization;
+
+public interface IJsonPackageSerializer : IPackageSerializer
+{
+}

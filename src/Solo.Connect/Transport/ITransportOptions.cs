@@ -1,0 +1,6 @@
+namespace Solo.Connect.Transport;
+
+public interface ITransportOptions<TConnector>
+    where TConnector : Connector
+{
+}
