@@ -98,6 +98,7 @@ namespace Solo.Connect
         public ConnectorOptionsBuilder<TConnector> UsePackageSerializer<TPackageSerializer>()
             where TPackageSerializer : IPackageSerializer
         {
+            _services.TryAddSingleton(typeof(TPackageSerializer));
             _services.Configure<ConnectorOptions<TConnector>>(x => x.PackageSerializerType = typeof(TPackageSerializer));
 
             return this;
