@@ -24,6 +24,11 @@ internal sealed class Ping : IMessage
     public string Text { get; set; } = "";
 }
 
+internal sealed class Envelope : IMessage
+{
+    public IMessage? Inner { get; set; }
+}
+
 internal sealed class Rejected : IMessage
 {
 }
@@ -47,6 +52,22 @@ internal sealed class PingHandler : IMessageHandler<Ping, TestConnector>
     }
 
     public PingHandler(Inbox inbox)
+    {
+        _inbox = inbox;
+    }
+}
+
+internal sealed class EnvelopeHandler : IMessageHandler<Envelope, TestConnector>
+{
+    private readonly Inbox _inbox;
+
+    public Task Handle(Envelope message, CancellationToken ct)
+    {
+        _inbox.Add(message);
+        return Task.CompletedTask;
+    }
+
+    public EnvelopeHandler(Inbox inbox)
     {
         _inbox = inbox;
     }

@@ -28,6 +28,20 @@ public class JsonPackageSerializerTests
         Assert.Equal("json", Assert.IsType<Ping>(read.Message).Text);
     }
 
+    [Fact]
+    public async Task MessageWithIMessageMember_ReachesItsHandler()
+    {
+        using var host = await Hosts.Start(x => x
+            .AddConnector<TestConnector>()
+            .UseTestTransport()
+            .AddMessagesAndHandlersFrom(typeof(TestConnector).Assembly));
+
+        await host.Services.GetRequiredService<TestConnector>().Send(new Envelope { Inner = new Ping { Text = "inner" } });
+
+        var envelope = await host.Services.GetRequiredService<Inbox>().Next<Envelope>();
+        Assert.Equal("inner", Assert.IsType<Ping>(envelope.Inner).Text);
+    }
+
     [Theory]
     [InlineData("""{ "Id": "0e4b3a9c-5f7e-4d8a-9b1c-2a3d4e5f6a7b", "Time": "2026-01-01T00:00:00", "Message": { "Text": "x" } }""")]
     [InlineData("""{ "Id": "0e4b3a9c-5f7e-4d8a-9b1c-2a3d4e5f6a7b", "Time": "2026-01-01T00:00:00", "Message": { "$type": "Nothing", "Text": "x" } }""")]

@@ -29,6 +29,7 @@ internal sealed class JsonPackageSerializer : IJsonPackageSerializer
         {
             WriteIndented           = true,
             Encoder                 = JavaScriptEncoder.Create(UnicodeRanges.All),
+            TypeInfoResolver        = new JsonMessageTypeResolver(descriptors),
         };
         
         serializerOptions.Converters.Add(new PackageConverter(descriptors));
