@@ -29,12 +29,13 @@ public class JsonPackageSerializerTests
     }
 
     [Fact]
-    public async Task MessageWithIMessageMember_ReachesItsHandler()
+    public async Task MessageWithIMessageMember_ReachesItsHandler_BesideMessageTypesThatAreNotIMessage()
     {
-        using var host = await Hosts.Start(x => x
-            .AddConnector<TestConnector>()
-            .UseTestTransport()
-            .AddMessagesAndHandlersFrom(typeof(TestConnector).Assembly));
+        using var host = await Hosts.Start(x =>
+        {
+            x.AddConnector<TestConnector>().UseTestTransport().AddMessagesAndHandlersFrom(typeof(TestConnector).Assembly);
+            x.AddMessagesAndHandlersFrom("Solo.Connect.Tests.Plain", typeof(TestConnector).Assembly);
+        });
 
         await host.Services.GetRequiredService<TestConnector>().Send(new Envelope { Inner = new Ping { Text = "inner" } });
 

@@ -31,6 +31,7 @@ internal sealed class JsonMessageTypeResolver : DefaultJsonTypeInfoResolver
         
         descriptors
             .Select(x => x.MessageType)
+            .Where(x => x.IsAssignableTo(typeof(IMessage)))
             .Distinct()
             .Select(x => new JsonDerivedType(x, x.Name))
             .ToList()
