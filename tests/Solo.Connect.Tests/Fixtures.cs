@@ -29,6 +29,11 @@ internal sealed class Envelope : IMessage
     public IMessage? Inner { get; set; }
 }
 
+internal sealed class Document : IMessage
+{
+    public byte[]? Body { get; set; }
+}
+
 internal sealed class Rejected : IMessage
 {
 }
@@ -41,33 +46,38 @@ internal sealed class OtherPing : IMessage
 {
 }
 
-internal sealed class PingHandler : IMessageHandler<Ping, TestConnector>
+/// <summary>
+/// Puts each message it handles into the <see cref="Inbox"/>.
+/// </summary>
+internal sealed class InboxHandler :
+    IMessageHandler<Ping, TestConnector>,
+    IMessageHandler<Envelope, TestConnector>,
+    IMessageHandler<Document, TestConnector>
 {
     private readonly Inbox _inbox;
 
     public Task Handle(Ping message, CancellationToken ct)
     {
-        _inbox.Add(message);
-        return Task.CompletedTask;
+        return Add(message);
     }
-
-    public PingHandler(Inbox inbox)
-    {
-        _inbox = inbox;
-    }
-}
-
-internal sealed class EnvelopeHandler : IMessageHandler<Envelope, TestConnector>
-{
-    private readonly Inbox _inbox;
 
     public Task Handle(Envelope message, CancellationToken ct)
     {
+        return Add(message);
+    }
+
+    public Task Handle(Document message, CancellationToken ct)
+    {
+        return Add(message);
+    }
+
+    private Task Add(object message)
+    {
         _inbox.Add(message);
         return Task.CompletedTask;
     }
 
-    public EnvelopeHandler(Inbox inbox)
+    public InboxHandler(Inbox inbox)
     {
         _inbox = inbox;
     }

@@ -5,27 +5,6 @@ using Solo.Connect.Serialization;
 
 namespace Solo.Connect.Tests;
 
-internal sealed class Document : IMessage
-{
-    public byte[]? Body { get; set; }
-}
-
-internal sealed class DocumentHandler : IMessageHandler<Document, TestConnector>
-{
-    private readonly Inbox _inbox;
-
-    public Task Handle(Document message, CancellationToken ct)
-    {
-        _inbox.Add(message);
-        return Task.CompletedTask;
-    }
-
-    public DocumentHandler(Inbox inbox)
-    {
-        _inbox = inbox;
-    }
-}
-
 /// <summary>
 /// Carries a document's body as the attachment body.bin beside the message.
 /// </summary>
