@@ -6,6 +6,8 @@ namespace Solo.Connect.Tests;
 
 internal static class Hosts
 {
+    public static readonly TimeSpan Period = TimeSpan.FromMilliseconds(50);
+
     public static async Task<IHost> Start(Action<IServiceCollection> configure)
     {
         var builder = Host.CreateApplicationBuilder();

@@ -19,8 +19,11 @@ public class JsonPackageSerializerTests
         var serializer = Serializer();
         var package = new Package { Id = Guid.NewGuid(), BusinessProcessId = Guid.NewGuid(), Time = DateTime.Now, Message = new Ping { Text = "json" } };
 
-        using var json = JsonDocument.Parse(serializer.Serialize(package));
-        var read = await serializer.DeserializeAsync(new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(json)), CancellationToken.None);
+        using var written = new MemoryStream();
+        serializer.Serialize(package).CopyTo(written);
+        using var json = JsonDocument.Parse(written.ToArray());
+        written.Position = 0;
+        var read = await serializer.DeserializeAsync(written, CancellationToken.None);
 
         Assert.Equal("Ping", json.RootElement.GetProperty("Message").GetProperty("$type").GetString());
         Assert.Equal(package.Id, read.Id);

@@ -11,8 +11,6 @@ namespace Solo.Connect.Tests;
 
 public class TransportTests
 {
-    private static readonly TimeSpan Period = TimeSpan.FromMilliseconds(50);
-
     [Fact]
     public async Task TestTransport_HandsMessageToItsHandler_AndDropsOneWithout()
     {
@@ -32,7 +30,7 @@ public class TransportTests
     public async Task InMemoryTransport_PollerHandlesWhatSendQueued()
     {
         using var host = await Hosts.Start(x => x
-            .AddConnector<TestConnector>(o => o.HandlingPeriod = Period)
+            .AddConnector<TestConnector>(o => o.HandlingPeriod = Hosts.Period)
             .UseInMemoryTransport(o => o.IncomingQueue = o.OutgoingQueue)
             .AddMessagesAndHandlersFrom(typeof(TestConnector).Assembly));
 
@@ -49,7 +47,7 @@ public class TransportTests
         var staging = Directory.CreateTempSubdirectory().FullName;
         var businessProcessId = Guid.NewGuid();
         using var host = await Hosts.Start(x => x
-            .AddConnector<TestConnector>(o => o.HandlingPeriod = Period)
+            .AddConnector<TestConnector>(o => o.HandlingPeriod = Hosts.Period)
             .UseFolderTransport(o =>
             {
                 o.OutgoingFolderPath = outgoing;
@@ -86,7 +84,7 @@ public class TransportTests
         Assert.Equal("second", (await inbox.Next<Ping>()).Text);
         for (var i = 0; i < 100 && Directory.GetFiles(incoming).Length > 1; i++)
         {
-            await Task.Delay(Period);
+            await Task.Delay(Hosts.Period);
         }
         Assert.Equal("c.json", Path.GetFileName(Assert.Single(Directory.GetFiles(incoming))));
     }

@@ -37,7 +37,7 @@ public class ZipPackageSerializerTests
         var outgoing = Directory.CreateTempSubdirectory().FullName;
         var incoming = Directory.CreateTempSubdirectory().FullName;
         using var host = await Hosts.Start(x => x
-            .AddConnector<TestConnector>(o => o.HandlingPeriod = TimeSpan.FromMilliseconds(50))
+            .AddConnector<TestConnector>(o => o.HandlingPeriod = Hosts.Period)
             .UseFolderTransport(o =>
             {
                 o.OutgoingFolderPath = outgoing;
