@@ -32,8 +32,10 @@ internal sealed class Pooler<T> : BackgroundService where T : Connector
             {
                 await _receive(ct);
             }
-            catch (Exception)
-            {}
+            catch (Exception e)
+            {
+                _logger.LogError(e, "Connector worker {Connector} cant receive packages", typeof(T).Name);
+            }
             
             _logger.LogInformation("Waiting {Period} for next message handling", _options.HandlingPeriod);
             await Task.Delay(_options.HandlingPeriod, ct);

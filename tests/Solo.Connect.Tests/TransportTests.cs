@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Testing;
 using Solo.Connect.Serialization;
 
 namespace Solo.Connect.Tests;
@@ -40,13 +41,14 @@ public class TransportTests
     }
 
     [Fact]
-    public async Task FolderTransport_WritesPackageFile_AndHandlesIncomingOldestFirst_KeepingBrokenOne()
+    public async Task FolderTransport_WritesPackageFile_AndHandlesIncomingOldestFirst_KeepingBrokenOne_AndLogsMissingFolder()
     {
         var outgoing = Directory.CreateTempSubdirectory().FullName;
         var incoming = Directory.CreateTempSubdirectory().FullName;
         var staging = Directory.CreateTempSubdirectory().FullName;
         var businessProcessId = Guid.NewGuid();
         using var host = await Hosts.Start(x => x
+            .AddFakeLogging()
             .AddConnector<TestConnector>(o => o.HandlingPeriod = Hosts.Period)
             .UseFolderTransport(o =>
             {
@@ -87,6 +89,14 @@ public class TransportTests
             await Task.Delay(Hosts.Period);
         }
         Assert.Equal("c.json", Path.GetFileName(Assert.Single(Directory.GetFiles(incoming))));
+
+        Directory.Delete(incoming, true);
+        var logs = host.Services.GetFakeLogCollector();
+        for (var i = 0; i < 100 && logs.GetSnapshot().All(x => x.Exception is not DirectoryNotFoundException); i++)
+        {
+            await Task.Delay(Hosts.Period);
+        }
+        Assert.Contains(logs.GetSnapshot(), x => x.Level == LogLevel.Error && x.Exception is DirectoryNotFoundException);
     }
 
     [Fact]
