@@ -4,9 +4,7 @@ using Solo.Connect.Serialization;
 
 namespace Solo.Connect
 {
-#pragma warning disable CA1068
 public class ZipPackageSerializer : IPackageSerializer
-#pragma warning restore CA1068
 {
     protected class FileDTO
     {
