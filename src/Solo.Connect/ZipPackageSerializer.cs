@@ -26,8 +26,7 @@ public class ZipPackageSerializer : IPackageSerializer
 
     public async Task<Package> DeserializeAsync(Stream stream, CancellationToken ct)
     {
-        var package = await ParseArchive(stream, ct);
-        return package;
+        return await ParseArchive(stream, ct);
     }
 
     private MemoryStream MakeArchive(Package package)

@@ -25,15 +25,13 @@ internal sealed class JsonPackageSerializer : IJsonPackageSerializer
 
     public JsonPackageSerializer(IEnumerable<MessageDescriptor> descriptors)
     {
-        var serializerOptions = new JsonSerializerOptions
+        _serializerOptions = new JsonSerializerOptions
         {
             WriteIndented           = true,
             Encoder                 = JavaScriptEncoder.Create(UnicodeRanges.All),
             TypeInfoResolver        = new JsonMessageTypeResolver(descriptors),
         };
         
-        serializerOptions.Converters.Add(new PackageConverter(descriptors));
-
-        _serializerOptions = serializerOptions;
+        _serializerOptions.Converters.Add(new PackageConverter(descriptors));
     }
 }

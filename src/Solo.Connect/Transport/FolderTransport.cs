@@ -50,8 +50,7 @@ internal sealed class FolderTransport<TConnector> : ITransport<TConnector> where
     private string GetOutgoingFilePath(Package package)
     {
         var fileName = Path.ChangeExtension(package.Id.ToString(), _serializer.FileExtension);
-        var messageFilePath = Path.Combine(_options.OutgoingFolderPath, fileName);
-        return messageFilePath;
+        return Path.Combine(_options.OutgoingFolderPath, fileName);
     }
 
     public FolderTransport(FolderTransportOptions<TConnector> transportOptions,

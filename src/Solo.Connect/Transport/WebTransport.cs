@@ -14,11 +14,10 @@ public class WebTransport<TConnector> : ITransport<TConnector> where TConnector 
 
     public async Task Send(Package package, Stream packageStream)
     {
-        var packageId = package.Id;
         var requestContent = new MultipartFormDataContent();
         var fileStreamContent = new StreamContent(packageStream);
         
-        var fileName = packageId.ToString("N");
+        var fileName = package.Id.ToString("N");
         
         requestContent.Add(fileStreamContent, "FileStream", fileName);
         
