@@ -122,7 +122,7 @@ internal class PackageConverter : JsonConverter<Package>
 
         var json = Encoding.UTF8.GetString(memoryStream.ToArray());
 
-        return JsonSerializer.Deserialize(json, type!, options)!;
+        return JsonSerializer.Deserialize(json, type, options)!;
     }
     
     public override void Write(Utf8JsonWriter writer, Package value, JsonSerializerOptions options)

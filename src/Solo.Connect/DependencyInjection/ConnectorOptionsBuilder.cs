@@ -116,7 +116,7 @@ namespace Solo.Connect
                     .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == handlerContractType)
                     .Select(i => new MessageDescriptor { HandlerType = x, MessageType = i.GetGenericArguments()[0], ConnectorType = i.GetGenericArguments()[1], ContractType = i }))
                 .Where(x => x.ConnectorType == typeof(TConnector))
-                .ToList()!;
+                .ToList();
 
             var messageContractType = typeof(IMessage);
 

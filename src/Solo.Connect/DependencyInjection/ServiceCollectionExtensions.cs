@@ -35,7 +35,7 @@ namespace Solo.Connect
                 .SelectMany(x => x.GetInterfaces()
                     .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == handlerContractType)
                     .Select(i => new MessageDescriptor { HandlerType = x, MessageType = i.GetGenericArguments()[0], ConnectorType = i.GetGenericArguments()[1], ContractType = i }))
-                .ToList()!;
+                .ToList();
 
             var messageContractType = typeof(IMessage);
 
@@ -73,7 +73,7 @@ namespace Solo.Connect
                 .SelectMany(x => x.GetInterfaces()
                     .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == handlerContractType)
                     .Select(i => new MessageDescriptor { HandlerType = x, MessageType = i.GetGenericArguments()[0], ConnectorType = i.GetGenericArguments()[1], ContractType = i }))
-                .ToList()!;
+                .ToList();
 
             descriptors.ForEach(x =>
             {
