@@ -149,8 +149,8 @@ namespace Solo.Connect
         {
             _services.TryAddSingleton<PackageHandler<TConnector>>();
 
-            _services.TryAddSingleton<Serialization.JsonPackageSerializer>();
-            _services.TryAddSingleton<IJsonPackageSerializer, Serialization.JsonPackageSerializer>();
+            _services.TryAddSingleton<JsonPackageSerializer>();
+            _services.TryAddSingleton<IJsonPackageSerializer, JsonPackageSerializer>();
         }
 
         public ConnectorOptionsBuilder(IServiceCollection services)
